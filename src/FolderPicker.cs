@@ -3,51 +3,6 @@ using System.Runtime.InteropServices.Marshalling;
 
 namespace BetterRTNW;
 
-/// Modern Vista IFileDialog declared through source-generated COM interop.
-[GeneratedComInterface]
-[Guid("42f85136-db7e-439c-85f1-e4075d135fc8")]
-[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-internal partial interface IFileDialog
-{
-    /// <summary>
-    /// Members must stay in the native vtable order, because the generated COM binding calls by
-    /// slot position, not by name.
-    /// </summary>
-    [PreserveSig] int Show(IntPtr parent);
-    [PreserveSig] int SetFileTypes(uint count, IntPtr filterSpec);
-    [PreserveSig] int SetFileTypeIndex(uint index);
-    [PreserveSig] int GetFileTypeIndex(out uint index);
-    [PreserveSig] int Advise(IntPtr sink, out uint cookie);
-    [PreserveSig] int Unadvise(uint cookie);
-    [PreserveSig] int SetOptions(uint options);
-    [PreserveSig] int GetOptions(out uint options);
-    [PreserveSig] int SetDefaultFolder(IntPtr item);
-    [PreserveSig] int SetFolder(IShellItem item);
-    [PreserveSig] int GetFolder(out IShellItem item);
-    [PreserveSig] int GetCurrentSelection(out IntPtr item);
-    [PreserveSig] int SetFileName([MarshalUsing(typeof(Utf16StringMarshaller))] string name);
-    [PreserveSig] int GetFileName([MarshalUsing(typeof(Utf16StringMarshaller))] out string name);
-    [PreserveSig] int SetTitle([MarshalUsing(typeof(Utf16StringMarshaller))] string title);
-    [PreserveSig] int SetOkButtonLabel(IntPtr text);
-    [PreserveSig] int SetFileNameLabel(IntPtr label);
-    [PreserveSig] int GetResult(out IShellItem item);
-}
-
-[GeneratedComInterface]
-[Guid("43826d1e-e718-42ee-bc55-a1e261c37bfe")]
-[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-internal partial interface IShellItem
-{
-    /// <summary>
-    /// Slot order matters here as for IFileDialog.
-    /// </summary>
-    [PreserveSig] int BindToHandler(IntPtr bindCtx, in Guid handler, in Guid interfaceId, out IntPtr item);
-    [PreserveSig] int GetParent(out IntPtr item);
-    [PreserveSig] int GetDisplayName(uint sigdnName, [MarshalUsing(typeof(Utf16StringMarshaller))] out string name);
-    [PreserveSig] int GetAttributes(uint mask, out uint attributes);
-    [PreserveSig] int Compare(IntPtr item, uint hint, out int order);
-}
-
 internal static partial class FolderPicker
 {
     private static readonly Guid ClsidFileOpenDialog = new("DC1C5A9C-E88A-4DDE-A5A1-60F82A20AEF7");
@@ -76,7 +31,7 @@ internal static partial class FolderPicker
             IsBackground = true,
             Name = "BetterRTNW folder picker"
         };
-        dialogThread.SetApartmentState(ApartmentState.STA);
+        dialogThread.TrySetApartmentState(ApartmentState.STA);
         dialogThread.Start();
         dialogThread.Join();
         if (failure is not null)

@@ -3,25 +3,6 @@ using System.Text.Json;
 
 namespace BetterRTNW;
 
-public sealed record TransactionJournal
-{
-    public required string Id { get; init; }
-    public required string GameRoot { get; init; }
-    public required string State { get; set; }
-    public int CommittedCount { get; set; }
-    public required List<string> ProcessNames { get; init; }
-    public required List<TransactionEntry> Entries { get; init; }
-}
-
-public sealed record TransactionEntry
-{
-    public required string Target { get; init; }
-    public required string Backup { get; init; }
-    public required string Stage { get; init; }
-    public required string BeforeSha256 { get; init; }
-    public required string AfterSha256 { get; init; }
-}
-
 public sealed class InstallState
 {
     public string Root { get; }

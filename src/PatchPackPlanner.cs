@@ -17,6 +17,83 @@ public static class PatchPackPlanner
     private sealed record PriorFile(VerifiedRelease Release, Modification Modification, FilePatch File);
 
     /// <summary>
+    /// Picks the first candidate build (the recorded one first) whose files all exist and hold a
+    /// candidate state or a prior patched state of the same original, then plans each file: a legacy
+    /// state migrates to the patched hash, a prior patched state is reversed and patched again, and
+    /// a prior file the build no longer lists goes back to its original.
+    /// </summary>
+    public static PackTransition Plan(string gameRoot,
+                                      VerifiedRelease candidate,
+                                      IReadOnlyList<VerifiedRelease> prior,
+                                      bool recordedActive)
+    {
+        var priorFiles = prior.SelectMany(release => release.Manifest.Builds
+                                  .SelectMany(build => build.Modifications)
+                                  .SelectMany(mod => mod.Files.Select(file => new PriorFile(release, mod, file))))
+                              .ToArray();
+        var observed = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        string Observe(string path)
+        {
+            if (!observed.TryGetValue(Key(path), out var hash))
+            {
+                var target = SafePaths.ResolveGameFile(gameRoot, Key(path));
+                observed[Key(path)] = hash = File.Exists(target) ? Security.Sha256File(target) : "";
+            }
+            return hash;
+        }
+        bool Fits(FilePatch file)
+        {
+            var hash = Observe(file.Path);
+            return hash.Length > 0
+                   && (IsKnown(file, hash)
+                       || FindPrior(priorFiles, file.Path, hash) is { } old
+                          && Equal(old.File.OriginalSha256, file.OriginalSha256));
+        }
+
+        var recordedId = recordedActive ? prior.SelectMany(release => release.Manifest.Builds).FirstOrDefault()?.Id : null;
+        var build = candidate.Manifest.Builds.Where(item => item.Id == recordedId)
+                             .Concat(candidate.Manifest.Builds.Where(item => item.Id != recordedId))
+                             .FirstOrDefault(item => item.Modifications.SelectMany(mod => mod.Files).All(Fits))
+            ?? throw new InvalidDataException("The game files in " + gameRoot + " match no game build of patch pack v"
+                                              + candidate.Manifest.ReleaseVersion + ".");
+
+        var changes = new List<FileTransition>();
+        foreach (var mod in build.Modifications)
+        {
+            foreach (var file in mod.Files)
+            {
+                var hash = Observe(file.Path);
+                if (Equal(hash, file.OriginalSha256) || Equal(hash, file.PatchedSha256)) continue;
+                var legacy = file.LegacyPatchedStates.FirstOrDefault(state => Equal(hash, state.SourceSha256));
+                changes.Add(legacy is not null
+                    ? Change(mod, file, PatchDirection.Migration,
+                             [Step(candidate, legacy.ToCurrent, hash, file.PatchedSha256)])
+                    // An installed prior patch stays installed: back to the original, then forward.
+                    : Change(mod, file, PatchDirection.Migration,
+                             [Reverse(FindPrior(priorFiles, file.Path, hash)!, hash),
+                              Step(candidate, file.Forward, file.OriginalSha256, file.PatchedSha256)]));
+            }
+        }
+
+        var buildPaths = build.Modifications.SelectMany(mod => mod.Files)
+                              .Select(file => Key(file.Path))
+                              .ToHashSet(StringComparer.OrdinalIgnoreCase);
+        foreach (var path in priorFiles.Select(item => Key(item.File.Path))
+                                       .Where(path => !buildPaths.Contains(path))
+                                       .Distinct(StringComparer.OrdinalIgnoreCase))
+        {
+            var hash = Observe(path);
+            if (hash.Length > 0 && FindPrior(priorFiles, path, hash) is { } old)
+                changes.Add(Change(old.Modification, old.File, PatchDirection.Reverse, [Reverse(old, hash)]));
+        }
+
+        return new PackTransition(build, changes, observed)
+        {
+            LoaderStates = GameDetector.ReadLoaderStates(gameRoot, build)
+        };
+    }
+
+    /// <summary>
     /// The build with the most existing files wins, and the first one wins a tie. Example: builds
     /// with 3 of 5 and 5 of 5 files present pick the second; all its files exist, so the result is
     /// UnknownContents. If 3 of 5 were the best, the game's last content update time would decide.
@@ -47,8 +124,8 @@ public static class PatchPackPlanner
 
             var gameVersion = GameDetector.LastContentUpdate(gameRoot, profile);
             return gameVersion is { } value && value < pack.Manifest.GeneratedAtUtc
-                ? PackMismatch.PackOutdated
-                : PackMismatch.GameNewerThanPack;
+                ? PackMismatch.GameOlderThanPack
+                : PackMismatch.PackOlderThanGame;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException)
         {

@@ -679,6 +679,13 @@ public sealed class PatcherUpdater : IDisposable
         return result;
     }
 
+    /// <summary>
+    /// Failures of the file swap or the restart itself, as opposed to a failed verification.
+    /// </summary>
+    private static bool IsMechanicalUpdateFailure(Exception exception) =>
+        exception is IOException or UnauthorizedAccessException or InvalidOperationException
+            or System.ComponentModel.Win32Exception;
+
     private static void ValidatePackagePath(string path)
     {
         // Accepts only relative paths with '/' separators, whose segments use ASCII letters,

@@ -54,6 +54,178 @@ public static partial class Program
     }
 
     /// <summary>
+    /// The update screen (patcher, client, patch pack, game folder, pack activation), then the
+    /// main menu until Exit. An error inside one menu action becomes the next status line; an
+    /// error that leaves no release to work with is fatal.
+    /// </summary>
+    static async Task<int> RunAsync(string[] args)
+    {
+        bool HasOption(string name) => args.Any(argument => argument.Equals(name, StringComparison.OrdinalIgnoreCase));
+        int localIndex = Array.FindIndex(args, argument =>
+            argument.Equals("--local-release", StringComparison.OrdinalIgnoreCase));
+        string? localRelease = localIndex >= 0 && localIndex + 1 < args.Length ? args[localIndex + 1] : null;
+        bool debug = HasOption("--debug");
+        // The first Ctrl+C cancels the running work, which rolls back cleanly; a second one ends
+        // the process.
+        Console.CancelKeyPress += (_, eventArgs) =>
+        {
+            eventArgs.Cancel = !Cancellation.IsCancellationRequested;
+            Cancellation.Cancel();
+        };
+        var state = new InstallState();
+        string? logPath = null;
+        TextWriter? log = null;
+        if (debug)
+        {
+            Directory.CreateDirectory(state.LogRoot);
+            logPath = Path.Combine(state.LogRoot, $"BetterRTNW-{DateTime.Now:yyyyMMdd-HHmmss}.log");
+            log = TextWriter.Synchronized(new StreamWriter(logPath) { AutoFlush = true });
+        }
+        void Report(string message)
+        {
+            log?.WriteLine($"{DateTime.Now:HH:mm:ss} {message}");
+            TerminalUi.ReportActivity(message);
+        }
+
+        ClientProfile profile = ClientProfiles.Sea;
+        ReleaseClient? releases = null;
+        VerifiedRelease release = null!;
+        TransactionalInstaller installer = null!;
+        string gameRoot = "";
+
+        // Loads a client's release and game folder and activates the release there; returns the
+        // folder message and the patch-pack line.
+        async Task<(string Folder, string Pack)> LoadClientAsync(ClientProfile next)
+        {
+            var nextReleases = new ReleaseClient(state.CacheRoot, null, Report, next);
+            VerifiedRelease nextRelease = localRelease != null
+                ? nextReleases.LoadLocal(localRelease)
+                : await TerminalUi.RunUpdateProgressAsync("Downloading the " + next.Id + " patch pack",
+                    "Checking the " + next.Id + " patch pack...",
+                    progress => nextReleases.GetLatestAsync(Cancellation.Token, progress));
+            RequireSupportedInstaller(nextRelease.Manifest.MinimumInstallerVersion);
+            releases?.Dispose();
+            (profile, releases, release) = (next, nextReleases, nextRelease);
+            installer = new TransactionalInstaller(state, releases,
+                new HPatchRunner(Path.Combine(state.EngineRoot, "hpatchz.exe")), Report);
+            string folder;
+            (gameRoot, folder) = TerminalUi.RunStatus("Looking for the " + profile.Id + " game folder...",
+                () => ChooseInitialRoot(state, profile, release));
+            string version = "v" + release.Manifest.ReleaseVersion;
+            if (state.ReadActivePack(gameRoot) == null &&
+                GameDetector.CheckRoot(gameRoot, release.Manifest, null).Detected == null)
+                return (folder, profile.Id + " patch pack " + version + " is verified.");
+            try
+            {
+                var activation = new PatchPackActivation(state, releases, installer, Report);
+                bool changed = await TerminalUi.RunStatusAsync("Activating patch pack " + version + "...",
+                    () => activation.ActivateAsync(gameRoot, release, Cancellation.Token));
+                return (folder, changed ? "Installed patches updated to " + version + "."
+                                        : profile.Id + " patch pack " + version + " is active.");
+            }
+            catch (Exception exception) when (!Cancellation.IsCancellationRequested)
+            {
+                // A refused activation leaves the files as they were and the program usable.
+                log?.WriteLine(exception);
+                return (exception.Message, exception.Message);
+            }
+        }
+
+        try
+        {
+            if (HasOption("--update-handoff") && !PatcherUpdater.FinalizeReplacement(waitForPreviousProcess: true))
+            {
+                TerminalUi.ShowUpdateHandoffBlocked();
+                return 3;
+            }
+            PatcherUpdater.FinalizeReplacement();
+            string patcherStatus = "BetterRTNW v" + Assembly.GetExecutingAssembly().GetName().Version?.ToString(3)
+                + " is up to date.";
+            TerminalUi.DrawHeader();
+            if (!HasOption("--skip-update"))
+            {
+                // A shown update message (a debug failure, a fallback) replaces the up-to-date line.
+                bool launched = await TerminalUi.RunUpdateProgressAsync("Updating BetterRTNW",
+                    "Checking for a BetterRTNW update...",
+                    progress => LaunchUpdateAsync(state, message => { Report(message); patcherStatus = message; },
+                        debug, progress));
+                if (launched) return 0;
+            }
+            else patcherStatus = "Update check skipped.";
+
+            var installed = TerminalUi.RunStatus("Looking for installed game clients...",
+                () => ClientSelection.Discover(state));
+            var (status, patchPackStatus) = await LoadClientAsync(ChooseInitialProfile(installed, localRelease));
+            TerminalUi.WaitForMainMenu(patcherStatus, patchPackStatus);
+
+            while (true)
+            {
+                MenuAction action = TerminalUi.Choose(status,
+                    BuildMainMenu(profile, gameRoot, installed, allowSwitch: localRelease == null), MenuAction.Exit);
+                try
+                {
+                    switch (action)
+                    {
+                        case MenuAction.Install:
+                            status = await InstallAsync(gameRoot, profile, release, installer);
+                            break;
+                        case MenuAction.Restore:
+                            status = await RestoreAsync(gameRoot, profile, release, installer);
+                            break;
+                        case MenuAction.ViewDiffs:
+                            status = ViewChanges(release);
+                            break;
+                        case MenuAction.ChangeFolder:
+                            string? picked = FolderPicker.Pick(gameRoot, profile);
+                            if (picked == null)
+                            {
+                                status = "Game folder unchanged: " + gameRoot;
+                                break;
+                            }
+                            ClientInstallation? found = ClientSelection.Identify(picked);
+                            if (found != null && found.Profile != profile)
+                            {
+                                state.WriteSelectedGameRoot(found.Profile, found.Root);
+                                status = (await LoadClientAsync(found.Profile)).Folder;
+                            }
+                            else
+                            {
+                                GameFolderCheck check = GameDetector.CheckSelectedFolder(found?.Root ?? picked,
+                                    release.Manifest, persist: true);
+                                gameRoot = check.Root;
+                                status = check.Detected != null ? check.Message : FolderMessage(check, profile, release);
+                            }
+                            installed = ClientSelection.Discover(state);
+                            break;
+                        case MenuAction.SwitchClient:
+                            status = (await LoadClientAsync(profile == ClientProfiles.Sea
+                                ? ClientProfiles.Hmt : ClientProfiles.Sea)).Folder;
+                            break;
+                        default:
+                            return 0;
+                    }
+                }
+                catch (Exception exception) when (!Cancellation.IsCancellationRequested)
+                {
+                    log?.WriteLine(exception);
+                    status = exception.Message;
+                }
+            }
+        }
+        catch (Exception exception)
+        {
+            log?.WriteLine(exception);
+            TerminalUi.ShowFatal(exception.Message, logPath);
+            return 1;
+        }
+        finally
+        {
+            releases?.Dispose();
+            log?.Dispose();
+        }
+    }
+
+    /// <summary>
     /// Task.Run moves the work off the caller's thread, and LaunchUpdate stays synchronous inside
     /// it so the update mutex is acquired and released on the same thread-pool thread.
     /// </summary>
@@ -123,9 +295,9 @@ public static partial class Program
     static string FolderMessage(GameFolderCheck check, ClientProfile profile, VerifiedRelease release) =>
         check.Status switch
         {
-            GameFolderStatus.FolderMissing or GameFolderStatus.NoGameFiles =>
+            GameFolderStatus.FolderMissing or GameFolderStatus.FilesNotFound =>
                 UnsupportedGameMessage(check.Root, profile, release, PackMismatch.NoGameFiles),
-            GameFolderStatus.UnsupportedVersion or GameFolderStatus.UnsupportedContents =>
+            GameFolderStatus.FilesMissing or GameFolderStatus.UnsupportedContents =>
                 UnsupportedGameMessage(check.Root, profile, release,
                     PatchPackPlanner.Classify(check.Root, release, profile)),
             _ => check.Message

@@ -18,7 +18,7 @@ namespace BetterRTNW;
 /// Owns a transport that must be released through Dispose; the profile defaults to
 /// ClientProfiles.Sea when null, and every cache path and client check uses that one profile.
 /// </summary>
-public sealed class ReleaseClient(
+public sealed partial class ReleaseClient(
     string cacheRoot,
     HttpMessageHandler? handler = null,
     Action<string>? status = null,
@@ -44,33 +44,6 @@ public sealed class ReleaseClient(
         (profile ?? ClientProfiles.Sea).Id.ToLowerInvariant());
     private readonly Action<string>? _status = status;
     private readonly ClientProfile _profile = profile ?? ClientProfiles.Sea;
-
-    /// <summary>
-    /// Downloads the index and its detached signature, checks the signature over the exact
-    /// downloaded bytes, validates the index, then hands the channel for this profile to
-    /// PrepareReleaseAsync.
-    /// </summary>
-    public async Task<VerifiedRelease> GetLatestAsync(CancellationToken cancellationToken,
-        Action<DownloadProgress>? downloadProgress = null)
-    {
-        // The index and signature have separate size caps from RtnwSite, so an oversized response
-        // is refused by the transport.
-        var indexBytes = await _transport.DownloadBytesAsync(RtnwSite.StableIndexUri, RtnwSite.ManifestMaxBytes,
-            cancellationToken);
-        var signatureBytes = await _transport.DownloadBytesAsync(RtnwSite.StableSignatureUri,
-            RtnwSite.SignatureMaxBytes, cancellationToken);
-        ReleaseIndex index = Deserialize<ReleaseIndex>(indexBytes, "release index");
-        // The signature file is read as ASCII text, and the signature is checked against the raw
-        // index bytes, not a re-serialized copy.
-        Security.VerifySignature(indexBytes, System.Text.Encoding.ASCII.GetString(signatureBytes));
-        ReleaseValidation.ValidateIndex(index);
-        ReportStatus($"Verifying the signed {_profile.Id} patch release...");
-        // The index may hold several channels; EffectiveChannelFor picks the one for this
-        // profile's id.
-        PatchChannel channel = index.EffectiveChannelFor(_profile.Id);
-        VerifiedRelease verified = await PrepareReleaseAsync(channel, cancellationToken, downloadProgress);
-        return verified;
-    }
 
     /// <summary>
     /// Verifies an unpacked pack already on disk without copying it into the cache.
@@ -326,6 +299,23 @@ public sealed class ReleaseClient(
                 "The retained active patch pack changed. Update stopped.");
         }
         return VerifyPackDirectory(path, manifest.ReleaseVersion, client, retainedRecoveryPack: true);
+    }
+
+    /// <summary>
+    /// Deletes every folder of storeRoot whose name is not a referenced manifest hash, leftover
+    /// "pending-" copies included; deletion is best effort, as in TryDeleteDirectory.
+    /// </summary>
+    public static void PruneRetained(string storeRoot, IReadOnlySet<string> referenced)
+    {
+        if (!Directory.Exists(storeRoot))
+        {
+            return;
+        }
+
+        foreach (string directory in Directory.EnumerateDirectories(storeRoot))
+        {
+            if (!referenced.Contains(Path.GetFileName(directory))) TryDeleteDirectory(directory);
+        }
     }
 
     /// <summary>

@@ -8,6 +8,11 @@ namespace BetterRTNW;
 public static class Security
 {
     /// <summary>
+    /// Size cap of the signed patcher channel, as downloaded and as read back from the cache.
+    /// </summary>
+    public const int MaximumPatcherEnvelopeBytes = 128 * 1024;
+
+    /// <summary>
     /// Opened with FileShare.Read, so other readers may keep the file open. The result is uppercase
     /// hex, matching NormalizeSha256.
     /// </summary>

@@ -58,6 +58,44 @@ public sealed record PatcherChannel
     private PatcherChannel(PatcherChannel original) => (SchemaVersion, ReleaseVersion, EntryPoint, Archive) = (original.SchemaVersion, original.ReleaseVersion, original.EntryPoint, original.Archive);
 }
 
+/// <summary>
+/// Reads a signed channel: the envelope, its base64 payload, the signature over the payload
+/// bytes, then the channel itself.
+/// </summary>
+public static class ChannelCodec
+{
+    /// <summary>
+    /// Malformed JSON or base64 throws InvalidDataException; a bad signature, SecurityException.
+    /// </summary>
+    public static T DecodeAndVerify<T>(byte[] envelopeBytes)
+    {
+        SignedChannelEnvelope envelope;
+        byte[] payload;
+        try
+        {
+            envelope = JsonSerializer.Deserialize(envelopeBytes, JsonDefaults.TypeInfo<SignedChannelEnvelope>())
+                ?? throw new InvalidDataException("The signed channel is empty.");
+            if (envelope.SchemaVersion != 1)
+                throw new InvalidDataException("The signed channel envelope is unsupported.");
+            payload = Convert.FromBase64String(envelope.Payload);
+        }
+        catch (Exception exception) when (exception is JsonException or FormatException)
+        {
+            throw new InvalidDataException("The signed channel envelope is malformed.", exception);
+        }
+        Security.VerifySignature(payload, envelope.Signature);
+        try
+        {
+            return JsonSerializer.Deserialize(payload, JsonDefaults.TypeInfo<T>())
+                ?? throw new InvalidDataException("The signed channel is empty.");
+        }
+        catch (JsonException exception)
+        {
+            throw new InvalidDataException("The signed channel is malformed.", exception);
+        }
+    }
+}
+
 public sealed record SignedChannelEnvelope
 {
     public int SchemaVersion { get; init; }

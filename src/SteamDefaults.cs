@@ -85,8 +85,12 @@ public static class SteamDefaults
     private static IEnumerable<string> InstallRoots()
     {
         // A registry value can be null. CommonFolders skips null or blank roots.
-        yield return ReadRegistry(Registry.CurrentUser, @"Software\Valve\Steam", "SteamPath");
-        yield return ReadRegistry(Registry.LocalMachine, @"SOFTWARE\WOW6432Node\Valve\Steam", "InstallPath");
+        // The registry exists only on Windows.
+        if (OperatingSystem.IsWindows())
+        {
+            yield return ReadRegistry(Registry.CurrentUser, @"Software\Valve\Steam", "SteamPath");
+            yield return ReadRegistry(Registry.LocalMachine, @"SOFTWARE\WOW6432Node\Valve\Steam", "InstallPath");
+        }
         foreach (string key in new[] { "ProgramFiles(x86)", "ProgramFiles" })
         {
             string root = Environment.GetEnvironmentVariable(key);

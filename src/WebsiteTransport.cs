@@ -5,6 +5,12 @@ using System.Security;
 
 namespace BetterRTNW;
 
+/// <summary>Folder names on the update website.</summary>
+public static class StorageLayout
+{
+    public const string Patcher = "patcher";
+}
+
 public sealed class WebsiteTransport : IDisposable
 {
     public static readonly Uri DownloadRoot = new("https://updates.example/downloads/", UriKind.Absolute);
@@ -70,6 +76,18 @@ public sealed class WebsiteTransport : IDisposable
         }
         return output.ToArray();
     }
+
+    /// <summary>
+    /// A signed channel is always fetched fresh, so a cache never serves an older release.
+    /// </summary>
+    public Task<byte[]> DownloadSignedEnvelopeAsync(
+        string relativePath, int maximumBytes, CancellationToken cancellationToken) =>
+        DownloadBytesAsync(relativePath, maximumBytes, noCache: true, cancellationToken);
+
+    /// <summary>
+    /// The relative path of a named channel, in the layout ClientProfile.ChannelPath uses.
+    /// </summary>
+    public string NamedChannelUri(string name) => name + "/channel.json";
 
     public async Task DownloadFileAsync(
         string relativePath, string destination, long expectedSize,
