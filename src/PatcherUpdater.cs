@@ -229,6 +229,12 @@ public sealed class PatcherUpdater : IDisposable
         try
         {
             CopyVerifiedFile(candidate.EntryPointPath, replacementPath, candidate.EntryPointSha256);
+            // Outside Windows a file runs only with its execute bits, which the copy takes from
+            // the running executable.
+            if (!OperatingSystem.IsWindows())
+            {
+                File.SetUnixFileMode(replacementPath, File.GetUnixFileMode(current));
+            }
             TryDeleteFile(rollbackPath);
             if (File.Exists(rollbackPath))
             {
