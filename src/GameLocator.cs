@@ -90,13 +90,14 @@ public static class MismatchText
 public static class GameDetector
 {
     public static bool LooksInstalled(string root, ClientProfile profile) =>
-        NamesProfile(Path.Combine(root, "game_Data", "app.info"), profile) ||
-        NamesProfile(Path.Combine(root, profile.ProductDirectory, "game_Data", "app.info"), profile);
+        HoldsGame(root, profile) || HoldsGame(Path.Combine(root, profile.ProductDirectory), profile);
 
-    private static bool NamesProfile(string appInfo, ClientProfile profile)
+    /// <summary>True when root/game_Data/app.info names the profile's company and product.</summary>
+    private static bool HoldsGame(string root, ClientProfile profile)
     {
         try
         {
+            var appInfo = Path.Combine(root, "game_Data", "app.info");
             if (!File.Exists(appInfo)) return false;
             var lines = File.ReadLines(appInfo).Take(2).Select(line => line.Trim()).ToArray();
             return lines.Length == 2 && lines[0] == profile.CompanyName && lines[1] == profile.ProductDirectory;
@@ -114,7 +115,7 @@ public static class GameDetector
     private static string ResolveRoot(string folder, ClientProfile profile)
     {
         var child = Path.Combine(folder, profile.ProductDirectory);
-        return Path.GetFullPath(NamesProfile(Path.Combine(child, "game_Data", "app.info"), profile) ? child : folder);
+        return Path.GetFullPath(HoldsGame(child, profile) ? child : folder);
     }
 
     public static GameFolderCheck CheckSelectedFolder(string folder, ReleaseManifest manifest, bool persist)
