@@ -144,10 +144,15 @@ public static partial class Program
             TerminalUi.DrawHeader();
             if (!HasOption("--skip-update"))
             {
-                // A shown update message (a debug failure, a fallback) replaces the up-to-date line.
+                // A shown update message (a debug failure, a fallback) replaces the up-to-date line;
+                // progress lines, which end in "...", do not.
                 bool launched = await TerminalUi.RunUpdateProgressAsync("Updating BetterRTNW",
                     "Checking for a BetterRTNW update...",
-                    progress => LaunchUpdateAsync(state, message => { Report(message); patcherStatus = message; },
+                    progress => LaunchUpdateAsync(state, message =>
+                    {
+                        Report(message);
+                        if (!message.EndsWith("...", StringComparison.Ordinal)) patcherStatus = message;
+                    },
                         debug, progress));
                 if (launched) return 0;
             }
