@@ -86,12 +86,14 @@ public static class LoaderFeatures
         foreach (var loader in build.Loaders().Where(loader => loader.UsesStateFile()))
         {
             // A loader with no effective feature loses its file.
-            if (effective.Contains(loader.Id)) WriteState(gameRoot, build, loader);
+            if (effective.Contains(loader.Id)) WriteState(gameRoot, build, loader, effective);
             else DeleteState(gameRoot, loader);
         }
     }
 
-    public static void WriteState(string gameRoot, GameBuild build, Modification loader)
+    /// <summary>Lists the loader's features that are in selected; a null selection lists them all.</summary>
+    public static void WriteState(string gameRoot, GameBuild build, Modification loader,
+        IReadOnlySet<string>? selected = null)
     {
         if (!loader.UsesStateFile()) return;
         var path = StateFile(gameRoot, loader);
@@ -101,7 +103,8 @@ public static class LoaderFeatures
 
         var body = new StringBuilder();
         // Ordinal ordering keeps the file byte-for-byte the same across runs.
-        foreach (var feature in build.FeaturesOf(loader).OrderBy(feature => feature.Id, StringComparer.Ordinal))
+        foreach (var feature in build.FeaturesOf(loader).Where(feature => selected?.Contains(feature.Id) ?? true)
+                     .OrderBy(feature => feature.Id, StringComparer.Ordinal))
         {
             body.Append(feature.Id).Append("=1\n");
         }

@@ -113,8 +113,9 @@ public sealed class PatchPackActivation(InstallState state,
     }
 
     /// <summary>
-    /// Checks observed hashes, then writes loader state for loaders whose file will be patched once
-    /// the plan applies. It then applies the files and checks the planned results.
+    /// Checks observed hashes, then writes loader state, with the selection each loader recorded
+    /// before, for loaders whose file will be patched once the plan applies. It then applies the
+    /// files and checks the planned results.
     /// </summary>
     public static async Task ApplyPlanAsync(TransactionalInstaller installer,
                                             string gameRoot,
@@ -125,7 +126,7 @@ public sealed class PatchPackActivation(InstallState state,
         PatchPackPlanner.VerifyObserved(gameRoot, plan, after: false);
         foreach (var loader in LoaderFeatures.Loaders(plan.Build)
                                              .Where(loader => InstalledAfter(plan, loader)))
-            LoaderFeatures.WriteState(gameRoot, plan.Build, loader);
+            LoaderFeatures.WriteState(gameRoot, plan.Build, loader, plan.LoaderStates.GetValueOrDefault(loader.Id));
         await installer.ApplyTransitionAsync(gameRoot, plan.Files, processNames, cancellationToken);
         PatchPackPlanner.VerifyObserved(gameRoot, plan, after: true);
     }

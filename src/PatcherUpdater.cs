@@ -88,7 +88,7 @@ public sealed class PatcherUpdater : IDisposable
         // A channel cached by an earlier run can be installed without downloading, provided its
         // version is newer than this one.
         var cached = FindCached(CurrentVersion());
-        if (cached is not null)
+        if (cached is not null && _canSelfUpdate)
         {
             ReplaceAndRestart(cached);
             return true;

@@ -19,7 +19,7 @@ public sealed partial class ReleaseClient
             return await PrepareReleaseAsync(channel, cancellationToken, downloadProgress);
         }
         catch (Exception exception) when (exception is HttpRequestException
-            or TaskCanceledException or TimeoutException)
+            or TaskCanceledException or TimeoutException && !cancellationToken.IsCancellationRequested)
         {
             ReportStatus("The update website is offline or unreachable. Checking the newest cached release...");
 

@@ -88,9 +88,10 @@ public sealed partial class ReleaseClient(
 
         VerifyPatchFile(source, asset);
         Directory.CreateDirectory(destinationDirectory);
-        // The output keeps the asset's own name, and FileMode.Create replaces any existing file
-        // with that name.
-        string temporary = Path.Combine(destinationDirectory, asset.Name);
+        // The output keeps the asset's own name, which it takes only once the copy has verified,
+        // so a partial or unverified copy never replaces a file with that name.
+        string destination = Path.Combine(destinationDirectory, asset.Name);
+        string temporary = destination + ".tmp-" + Guid.NewGuid().ToString("N");
         await using (FileStream input = new(source, FileMode.Open, FileAccess.Read, FileShare.Read,
             128 * 1024, FileOptions.Asynchronous | FileOptions.SequentialScan))
         await using (FileStream output = new(temporary, FileMode.Create, FileAccess.Write, FileShare.None,
@@ -104,7 +105,8 @@ public sealed partial class ReleaseClient(
         }
 
         VerifyPatchFile(temporary, asset);
-        return temporary;
+        File.Move(temporary, destination, overwrite: true);
+        return destination;
     }
 
     private void ReportStatus(string message) => _status?.Invoke(message);

@@ -12,7 +12,7 @@ public static class SafePaths
         var segments = Segments(relativePath);
         var root = RootPrefix(gameRoot);
         var dataIndex = DataIndex(segments);
-        if (dataIndex >= 2 && !Directory.Exists(Combine(root, segments[..(dataIndex + 1)])) &&
+        if (dataIndex >= 1 && !Directory.Exists(Combine(root, segments[..(dataIndex + 1)])) &&
             Directory.Exists(Combine(root, segments[1..(dataIndex + 1)])))
         {
             return Contained(root, segments[1..]);

@@ -43,6 +43,8 @@ public class ActivationTests
         var everything = LoaderFeatures.Everything(detected.Build);
         LoaderFeatures.WriteStates(game, detected.Build, everything);
         await _installer.ApplyAsync(game, v1, GameDetector.Plan(detected, everything), CancellationToken.None);
+        // The player switched "other" off in game; the new pack keeps that choice.
+        File.WriteAllText(Path.Combine(game, StatePath), "feature=1\n");
 
         var v2 = Pack("2.0.0", ("b", [V2]));
         Assert.True(await Activate(game, v2));

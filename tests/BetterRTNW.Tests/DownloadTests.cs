@@ -44,6 +44,8 @@ public class DownloadTests
         site.Offline = true;
         var offline = await releases.GetLatestAsync(CancellationToken.None);
         Assert.Equal("1.0.0", offline.Manifest.ReleaseVersion);
+        // A cancelled check stops rather than falling back to the cached pack.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => releases.GetLatestAsync(new CancellationToken(true)));
 
         using var empty = new ReleaseClient(Path.Combine(root, "empty"), site, null, ClientProfiles.Sea);
         await Assert.ThrowsAsync<PatchOfflineException>(() => empty.GetLatestAsync(CancellationToken.None));

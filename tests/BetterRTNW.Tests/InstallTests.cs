@@ -39,7 +39,7 @@ public class InstallTests
 
         Assert.Equal(Loader.Patched, Read(game, Loader.Path));
         Assert.Equal(Extra.Patched, Read(game, Extra.Path));
-        Assert.Equal("feature=1\n", Read(game, StatePath));
+        Assert.Equal("feature=1\nother=1\n", Read(game, StatePath));
         Assert.Null(state.ReadJournal());
     }
 
@@ -79,6 +79,8 @@ public class InstallTests
         var (game, _, _, release) = Setup((Loader.Path, Loader.Original));
         Assert.Equal(GameFolderStatus.FolderMissing, GameDetector.CheckRoot(game + "-gone", release.Manifest, null).Status);
         Assert.Equal(GameFolderStatus.FilesMissing, GameDetector.CheckRoot(game, release.Manifest, null).Status);
+        // A release path with one leading folder falls back to the data folder right under the root.
+        Assert.Equal(Path.Combine(game, Loader.Path), SafePaths.ResolveGameFile(game, "Outer/" + Loader.Path));
         File.Delete(Path.Combine(game, Loader.Path));
         Assert.Equal(GameFolderStatus.FilesNotFound, GameDetector.CheckRoot(game, release.Manifest, null).Status);
 

@@ -56,7 +56,7 @@ static class TestSupport
 
     /// <summary>
     /// An unpacked SEA pack, one build per entry: a hidden loader patching the first file, with
-    /// one feature, and a plain modification "extra" patching the others.
+    /// two features, and a plain modification "extra" patching the others.
     /// </summary>
     public static string WritePack(string folder, string version, DateTimeOffset generated,
         params (string Id, TestFile[] Files)[] builds)
@@ -106,6 +106,7 @@ static class TestSupport
                         Files = [Patch(build.Id + ".loader", build.Files[0])]
                     },
                     new Modification { Id = "feature", Name = "Feature", Description = "", Loader = "loader", Files = [] },
+                    new Modification { Id = "other", Name = "Other", Description = "", Loader = "loader", Files = [] },
                     .. build.Files.Length > 1
                         ? [new Modification
                         {
