@@ -86,9 +86,9 @@ public sealed class PatcherUpdater : IDisposable
 
         var packageFilesAreStale = PackageFilesAreStale();
         // A channel cached by an earlier run can be installed without downloading, provided its
-        // version is newer than this one.
-        var cached = FindCached(CurrentVersion());
-        if (cached is not null && _canSelfUpdate)
+        // version is newer than this one and this is the published executable.
+        var cached = _canSelfUpdate ? FindCached(CurrentVersion()) : null;
+        if (cached is not null)
         {
             ReplaceAndRestart(cached);
             return true;
