@@ -42,11 +42,11 @@ public sealed class InstallState
     public string? ReadSelectedGameRoot(ClientProfile profile) => ReadSettings().GameRoots.GetValueOrDefault(profile.Id);
     public void WriteSelectedGameRoot(ClientProfile profile, string root)
     {
-        var s = ReadSettings();
+        var settings = ReadSettings();
         // Stored as a full path so a relative input does not depend on the later working
         // directory.
-        s.GameRoots[profile.Id] = Path.GetFullPath(root);
-        WriteSettings(s);
+        settings.GameRoots[profile.Id] = Path.GetFullPath(root);
+        WriteSettings(settings);
     }
     public ActivePack? ReadActivePack(string gameRoot) => ReadSettings().ActivePacks.GetValueOrDefault(RootKey(gameRoot));
     public void WriteActivePack(string gameRoot, ActivePack pack)

@@ -102,28 +102,28 @@ public static class PatchPackPlanner
     {
         try
         {
-            int candidateVersion = -1;
-            var candidateRecognized = false;
+            int mostPresent = -1;
+            var mostComplete = false;
             foreach (var build in pack.Manifest.Builds)
             {
                 var files = build.Modifications.SelectMany(item => item.Files).ToArray();
                 if (files.Length == 0)
                     continue;
                 var recognized = files.Count(file => File.Exists(SafePaths.ResolveGameFile(gameRoot, Key(file.Path))));
-                if (recognized > candidateVersion)
+                if (recognized > mostPresent)
                 {
-                    candidateVersion = recognized;
-                    candidateRecognized = recognized == files.Length;
+                    mostPresent = recognized;
+                    mostComplete = recognized == files.Length;
                 }
             }
 
-            if (candidateVersion <= 0)
+            if (mostPresent <= 0)
                 return PackMismatch.NoGameFiles;
-            if (candidateRecognized)
+            if (mostComplete)
                 return PackMismatch.UnknownContents;
 
-            var gameVersion = GameDetector.LastContentUpdate(gameRoot, profile);
-            return gameVersion is { } value && value < pack.Manifest.GeneratedAtUtc
+            var lastUpdate = GameDetector.LastContentUpdate(gameRoot, profile);
+            return lastUpdate is { } value && value < pack.Manifest.GeneratedAtUtc
                 ? PackMismatch.GameOlderThanPack
                 : PackMismatch.PackOlderThanGame;
         }

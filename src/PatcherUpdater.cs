@@ -159,7 +159,7 @@ public sealed class PatcherUpdater : IDisposable
             {
                 _log($"Downloading patcher update v{version}...");
                 await _transport.DownloadFileAsync(channel.Archive.Path, temporary, channel.Archive.Size,
-                    268435456L, cancellationToken, _downloadProgress);
+                    256L * 1024 * 1024, cancellationToken, _downloadProgress);
                 _log($"Verifying patcher update v{version}...");
                 if (!VerifyArchive(temporary, channel.Archive, expectedHash))
                 {
@@ -200,7 +200,7 @@ public sealed class PatcherUpdater : IDisposable
     {
         try
         {
-            var envelope = ReadLimited(Path.Combine(_cacheRoot, "channel.json"), 128 * 1024);
+            var envelope = ReadLimited(Path.Combine(_cacheRoot, "channel.json"), Security.MaximumPatcherEnvelopeBytes);
             var channel = ChannelCodec.DecodeAndVerify<PatcherChannel>(envelope);
             var version = UpdateValidation.Validate(channel);
             // Never downloads; a channel not newer than the current version is ignored.
@@ -247,9 +247,9 @@ public sealed class PatcherUpdater : IDisposable
                 File.Replace(replacementPath, current, rollbackPath, ignoreMetadataErrors: true);
             }
             catch (PlatformNotSupportedException)
-    {
-        MoveWithRollback(current, replacementPath, rollbackPath);
-    }
+            {
+                MoveWithRollback(current, replacementPath, rollbackPath);
+            }
             catch (IOException exception)
             {
                 // An IOException may come after File.Replace has already swapped. The swap is
@@ -548,7 +548,7 @@ public sealed class PatcherUpdater : IDisposable
     {
         var maximumUncompressed = 512L * 1024L * 1024L;
         // The compressed size is capped at 256 MiB, independently of the download's own limit.
-        if (new FileInfo(archivePath).Length > 268435456L)
+        if (new FileInfo(archivePath).Length > 256L * 1024 * 1024)
         {
             throw new SecurityException("The patcher package is too large.");
         }

@@ -1,5 +1,5 @@
 /*
- * Downloads the signed patch channel of the active client profile (ReleaseClient.2.cs), and
+ * Downloads the signed patch channel of the active client profile (ReleaseClient.GetLatest.cs), and
  * gets that version's archive from cache or from the network. An archive is extracted into a
  * per-version folder only after every entry passes path, type and size checks. Every pack
  * directory goes through VerifyPackDirectory, whether freshly extracted, cached, loaded locally or

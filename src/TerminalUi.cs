@@ -23,8 +23,8 @@ internal static class TerminalUi
     private static IRenderable HeaderRule()
     {
         // Shows major.minor.build, or "dev" when the assembly has no version.
-        var alignedVersion = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "dev";
-        return new Rule($"[bold cyan1]BetterRTNW[/] [grey70]v{Markup.Escape(alignedVersion)}[/]")
+        var version = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "dev";
+        return new Rule($"[bold cyan1]BetterRTNW[/] [grey70]v{Markup.Escape(version)}[/]")
         {
             Justification = Justify.Left,
             Style = Border

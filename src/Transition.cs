@@ -29,8 +29,8 @@ public sealed record DetectedBuild(
     /// Defaults to an empty map with ordinal, case-sensitive keys, so it is never null when unset.
     /// A map passed through init keeps its own comparer.
     /// </summary>
-    public IReadOnlyDictionary<string, System.Collections.Generic.IReadOnlySet<string>> LoaderStates { get; init; } =
-        new Dictionary<string, System.Collections.Generic.IReadOnlySet<string>>(StringComparer.Ordinal);
+    public IReadOnlyDictionary<string, IReadOnlySet<string>> LoaderStates { get; init; } =
+        new Dictionary<string, IReadOnlySet<string>>(StringComparer.Ordinal);
 }
 
 public sealed record VerifiedRelease(
@@ -60,6 +60,6 @@ public sealed record PackTransition(
     IReadOnlyList<FileTransition> Files,
     IReadOnlyDictionary<string, string> ObservedHashes)
 {
-    public IReadOnlyDictionary<string, System.Collections.Generic.IReadOnlySet<string>> LoaderStates { get; init; } =
-        new Dictionary<string, System.Collections.Generic.IReadOnlySet<string>>(StringComparer.Ordinal);
+    public IReadOnlyDictionary<string, IReadOnlySet<string>> LoaderStates { get; init; } =
+        new Dictionary<string, IReadOnlySet<string>>(StringComparer.Ordinal);
 }
